@@ -10,8 +10,8 @@ using System.Xml.Serialization;
 
 using Microsoft.Practices.Prism.Events;
 
-using Microsoft.Practices.ServiceLocation;
-using Microsoft.Practices.Unity;
+using CommonServiceLocator;
+using Unity;
 
 using Moq;
 using JaldeMex.Automation.SoMachineBasic.AutomaticTests.ReportGeneration;

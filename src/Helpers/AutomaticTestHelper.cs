@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using JaldeMex.Automation.SoMachineBasic.Business.Controllers.Main;
 using JaldeMex.Automation.SoMachineBasic.Business.Controllers.ModuleCommissioning.Connection.ViewModel;
 using JaldeMex.Automation.SoMachineBasic.Business.Controllers.ModuleProgramWorkspace;
@@ -30,6 +30,7 @@ using JaldeMex.Automation.SoMachineBasic.Entities.Program.Pou.Grafcet;
 using JaldeMex.Automation.SoMachineBasic.Entities.Program.Pou.IlLadder;
 using JaldeMex.Automation.SoMachineBasic.Entities.Program.Pou.UserFunction;
 using JaldeMex.Automation.SoMachineBasic.PersistenceLayer;
+using ActionResult = JaldeMex.Automation.SoMachineBasic.AutomaticTests.ReportGeneration.ActionResult;
 
 namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
 {
@@ -66,6 +67,32 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
         private readonly ManagementLevel _managementLevel;
 
         /// <summary>
+        /// Prepares one TestGeneratedBinaries action of a run.
+        /// </summary>
+        /// <param name="xsltOutput">The report template</param>
+        /// <param name="outputPath">The output directory of the parameters file</param>
+        /// <param name="outputResultsDir">The results folder of this run</param>
+        /// <param name="globalParameters">All the test parameters</param>
+        /// <param name="actionParameters">The parameters of this action</param>
+        public AutomaticTestHelper(System.Xml.Xsl.XslCompiledTransform xsltOutput, string outputPath, string outputResultsDir, TestParameters globalParameters, TestGeneratedBinaries actionParameters)
+        {
+            _xsltOutput = xsltOutput;
+            _outputBaseDirectory = outputPath;
+            _outputDirectory = outputResultsDir;
+            _globalParameters = globalParameters;
+            _actionParameters = actionParameters;
+            _comParameters = actionParameters.ConnectionConfiguration;
+            _managementLevel = ConverterHelper.GetManagementLevelFromXsdValue(actionParameters.ManagementLevel);
+            // This run's binaries go under its own results folder, so ParseBinary never meets an older copy.
+            _binDestPath = Path.Combine(outputResultsDir, "Binaries");
+            // The references stay between runs: the first run builds them, the next ones compare with them.
+            _binariesRefPath = Path.Combine(outputPath, "References");
+            _mainController = new MainController();
+            _programWorkspaceController = (ProgramWorkspaceController)ServiceLocator.Current.GetInstance<IProgramWorkspaceController>();
+            _debugMessageService = ServiceLocator.Current.GetInstance<IDebugMessageService>();
+        }
+
+        /// <summary>
         /// Adds exactly one ActionResult to actionResults, even when setup fails, so the report
         /// always has an entry for this action.
         /// </summary>
@@ -76,10 +103,13 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             // results further down.
             var actionResult = new ActionResult { Success = true, KoFlag = true };
 
-            // On failure CheckCurrentCondition has already stored the errors in actionResult. That
-            // result is not added to actionResults on this path.
+            // On failure CheckCurrentCondition has already stored the errors in actionResult, which
+            // is added to actionResults before returning.
             if (!CheckCurrentCondition(actionResult, results))
+            {
+                actionResults.ActionResults.Add(actionResult);
                 return;
+            }
 
             var inputsDirectories = _actionParameters.InputsDirectories;
 
@@ -113,7 +143,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 {
                     // The message is also stored as actionResult.Name, so the last missing base
                     // overwrites the action name in the report.
-                    string sError = string.Format("The input base '{0}' does not exist. Be sure to use the correct input directory syntax in XML file.", inputDirectory);
+                    string sError = string.Format("The input base '{0}' does not exist. Be sure to use the correct input directory syntax in XML file.", inputDirectory.Path);
                     FeedBackHelper.WriteMessageWithNewLine(sError);
                     actionResult.Name = sError;
                     actionResult.Success = false;
@@ -247,9 +277,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 FeedBackHelper.WriteMessageWithNewLine(sError);
                 var testBaseResult = new TestBaseResult { BaseName = sError, Success = false };
                 results.Add(testBaseResult);
-                // results is shared by both checks, so when both fail the first error is added to
-                // BasesResults twice.
-                actionResult.BasesResults.AddRange(results);
+                actionResult.BasesResults.Add(testBaseResult);
                 actionResult.Success = false;
                 success = false;
             }
@@ -260,7 +288,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 FeedBackHelper.WriteMessageWithNewLine(sError);
                 var testBaseResult = new TestBaseResult { BaseName = sError, Success = false };
                 results.Add(testBaseResult);
-                actionResult.BasesResults.AddRange(results);
+                actionResult.BasesResults.Add(testBaseResult);
                 actionResult.Success = false;
                 success = false;
             }
@@ -412,8 +440,8 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 projectResult.Success = false;
                 return false;
             }
-            // Throws if plcTarget is null; only an empty string is reported as an error.
-            if (plcTarget.Equals(string.Empty))
+            // A missing or empty target is reported as an error.
+            if (string.IsNullOrEmpty(plcTarget))
             {
                 projectResult.GlobalLogs.Add(new LogItem
                 {
@@ -902,6 +930,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                         FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Error at project openning => {0}", message.MessageBase.Message));
                         testCase.NbOfErrors++;
                     }
+                    testCase.Success = false;
                     return false;
                 }
                 else
@@ -1040,7 +1069,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 if (ethernetConf != null)
                 {
                     success = CodeGenHelper.PrepareConnectEthernet(ethernetConf.IpAddress, testCase);
-                    connectSuccess = String.Format("Prepare connect in COM mode (IP:{0}) => {1}", ethernetConf.IpAddress, success ? "Success" : "Failed");
+                    connectSuccess = String.Format("Prepare connect in Ethernet mode (IP:{0}) => {1}", ethernetConf.IpAddress, success ? "Success" : "Failed");
                     if (!success)
                     {
                         FeedBackHelper.WriteMessageWithNewLine("Ethernet configuration error");

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 using JaldeMex.Automation.SoMachineBasic.AutomaticTests.ReportGeneration;
 

@@ -51,7 +51,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             {
                 System.Console.ForegroundColor = ConsoleColor.Red;
             }
-            else if (logLevel == LogLevel.Information)
+            else if (logLevel == LogLevel.Info)
             {
                 System.Console.ForegroundColor = ConsoleColor.Green;
             }
