@@ -48,8 +48,9 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Tests
             Assert.Equal(0, RunFolder.Count(report, "NOT equals"));
             Assert.True(Directory.Exists(Path.Combine(run.Output, "References")));
 
-            var metadata = Directory.GetFiles(run.Output, "*_Metadata_unzip.xml", SearchOption.AllDirectories);
-            Assert.NotEmpty(metadata);
+            // Decoded beside the parse output and in the folder of each parse: both tests, and after upload.
+            var metadata = Directory.GetFiles(Path.Combine(run.Output, "TestResults"), "*_Metadata_unzip.xml", SearchOption.AllDirectories);
+            Assert.Equal(4, metadata.Length);
             Assert.Contains("<ProjectName>Conveyor</ProjectName>", File.ReadAllText(metadata[0]));
         }
 

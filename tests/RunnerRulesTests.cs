@@ -73,6 +73,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Tests
             Assert.Equal(LogLevel.Error, ConverterHelper.ConvertLevel(DeviceMessageLevel.MessageError));
             Assert.Equal(LogLevel.Info, ConverterHelper.ConvertLevel(DeviceMessageLevel.MessageInfo));
             Assert.Equal(LogLevel.Warning, ConverterHelper.ConvertLevel(ErrorLevel.Warning));
+            Assert.Equal(LogLevel.Error, ConverterHelper.ConvertLevel(ErrorLevel.Error));
             Assert.Equal(LogLevel.Error, ConverterHelper.ConvertLevel(ErrorLevel.Fetal));
             Assert.Equal(LogLevel.Info, ConverterHelper.ConvertLevel(ErrorLevel.Info));
         }
