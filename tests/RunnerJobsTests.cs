@@ -126,19 +126,22 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Tests
         public void ConnectionsAndCompile_PrepareSerialAndUsbAndReportUnknownInstructions()
         {
             var run = new RunFolder();
-            var project = run.Project("Faulty", "Faulty", "LD %I0.0\nFOO %Q0.0");
+            var faulty = run.Project("Faulty", "Faulty", "LD %I0.0\nFOO %Q0.0");
+            var good = run.Project("Good", "Good", "LD %I0.0\nST %Q0.0");
             const string serial = "<ConnectionConfiguration xsi:type=\"ComConnectionConfiguration\"><PortNumber>3</PortNumber><BaudRate>19200</BaudRate></ConnectionConfiguration>";
             const string usb = "<ConnectionConfiguration xsi:type=\"UsbConnectionConfiguration\" />";
 
             run.Run(run.Parameters(run.Output,
-                RunFolder.Action("auto", serial, ConversionOnly, project),
-                RunFolder.Action("auto", usb, ConversionOnly, project)));
+                RunFolder.Action("auto", serial, ConversionOnly, faulty, good),
+                RunFolder.Action("auto", usb, ConversionOnly, good)));
 
             var report = run.Report(run.Output);
             Assert.Contains("Prepare connect in COM mode (Port:3, BaudRate:19200) => Success", report);
             Assert.Contains("Prepare connect in USB mode => Success", report);
-            Assert.Equal(2, RunFolder.Count(report, "[Compilation Error (Level:Error, Pou:0, Line:2)] Unknown instruction 'FOO'"));
-            Assert.Equal(2, RunFolder.Count(report, "Compilation => Failed"));
+            Assert.Equal(1, RunFolder.Count(report, "[Compilation Error (Level:Error, Pou:0, Line:2)] Unknown instruction 'FOO'"));
+            Assert.Contains("Project Faulty: <span class=\"Failed\">", report);
+            // The same project passes in both actions: each action parses into a folder of its own.
+            Assert.Equal(2, RunFolder.Count(report, "Project Good: <span class=\"Success\">"));
         }
     }
 }

@@ -83,8 +83,9 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             _actionParameters = actionParameters;
             _comParameters = actionParameters.ConnectionConfiguration;
             _managementLevel = ConverterHelper.GetManagementLevelFromXsdValue(actionParameters.ManagementLevel);
-            // This run's binaries go under its own results folder, so ParseBinary never meets an older copy.
-            _binDestPath = Path.Combine(outputResultsDir, "Binaries");
+            // Each action of the run puts its binaries in a fresh folder of its own under the run's
+            // results folder, since ParseBinary copies without overwriting.
+            _binDestPath = Path.Combine(outputResultsDir, "Binaries" + Directory.GetDirectories(outputResultsDir, "Binaries*").Length);
             // The references stay between runs: the first run builds them, the next ones compare with them.
             _binariesRefPath = Path.Combine(outputPath, "References");
             _mainController = new MainController();
