@@ -87,8 +87,8 @@ namespace JaldeMex.Automation.SoMachineBasic.CodeGeneratorService
 
     public class AsyncCodeGeneratorService : IAsyncCodeGeneratorService
     {
-        public const string FirmwareSetting = "STANDIN_PLC_FIRMWARE";
-        public const string DefaultFirmware = "1.10.0.0";
+        private const string FirmwareSetting = "STANDIN_PLC_FIRMWARE";
+        private const string DefaultFirmware = "1.10.0.0";
 
         private const string BinaryMagic = "STANDIN-PLC-APPLICATION";
         private const string OnlineBinaryName = "onlineBinary.dat";
