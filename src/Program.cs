@@ -161,10 +161,11 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests
                 break;
             }
 
-            var outputPath = testParameters.OutputDirectory;
-            // This string is built with a backslash. When outputPath is null or empty it becomes
-            // "\TestResults", which is relative to the drive root.
-            var outputResultsBaseDir = outputPath + "\\" + TestResultsDirectory;
+            // A file without an output directory gives null, taken as empty.
+            var outputPath = testParameters.OutputDirectory ?? string.Empty;
+            // When outputPath is empty this is "TestResults" under the working directory, where the
+            // dated results go too.
+            var outputResultsBaseDir = Path.Combine(outputPath, TestResultsDirectory);
 
             // An empty or null output path is not created here, so results then go under the
             // working directory.

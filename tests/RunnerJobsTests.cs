@@ -91,6 +91,12 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Tests
             Assert.Equal(1, RunFolder.Count(report, "Output Directory '' not found"));
             Assert.Equal(1, RunFolder.Count(report, "Management Level '7.3' not defined"));
             Assert.Contains("Automatic tests: <span class=\"Failed\">", report);
+
+            // Without the OutputDirectory element, the run goes on under the working directory.
+            var parameters = run.Parameters("", RunFolder.Action("auto", RunFolder.Ethernet, BothTests, project));
+            File.WriteAllText(parameters, File.ReadAllText(parameters).Replace("<OutputDirectory></OutputDirectory>", ""));
+            Assert.Equal(0, run.Run(parameters));
+            Assert.Equal(1, RunFolder.Count(run.Report(run.Root), "Output Directory '' not found"));
         }
 
         [Fact]

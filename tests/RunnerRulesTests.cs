@@ -47,6 +47,11 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Tests
 
             Assert.Single(errors);
             Assert.Equal("LD %I0.1", errors[0].Item2);
+
+            // The checksum line as an XAR file holds it: indented, inside another attribute.
+            reference = Write("c.xar", "\t\t\tmachineApplicationOptions=\"m_appChecksum=1;m_appTableChecksum=3\"");
+            result = Write("d.xar", "\t\t\tmachineApplicationOptions=\"m_appChecksum=2;m_appTableChecksum=4\"");
+            Assert.Empty(FileComparisonHelper.AreFilesEquals(reference, result, false));
         }
 
         [Fact]

@@ -384,12 +384,12 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             string binDestPath = Path.Combine(_binDestPath, taName, smbName, _managementLevel.ToString());
             string binariesRefPath = Path.Combine(_binariesRefPath, taName, smbName, _managementLevel.ToString());
 
-            // Deletes before the Metadata suffix is appended, so references for both the metadata
-            // and no-metadata variants are removed. They are then rebuilt from this run's output
-            // in TestFolderEquals.
-            if (cleanReferences && Directory.Exists(binariesRefPath))
+            // Deletes only the references of this run's metadata variant, which are then rebuilt
+            // from this run's output in TestFolderEquals.
+            var variantRefPath = Path.Combine(binariesRefPath, includeMetadata ? "Metadata" : "WithoutMetadata");
+            if (cleanReferences && Directory.Exists(variantRefPath))
             {
-                Directory.Delete(binariesRefPath, true);
+                Directory.Delete(variantRefPath, true);
             }
 
             if (includeMetadata)
@@ -718,10 +718,9 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                     // pairs.
                     metadataStr = metadataStr.Replace("\r\n", String.Empty);
                     metadataStr = metadataStr.Replace(" ", String.Empty);
-                    // An odd digit count cannot be split into bytes. This returns from the whole
-                    // method, so the second folder is skipped too.
+                    // An odd digit count cannot be split into bytes, so this folder is skipped.
                     if (metadataStr.Count() % 2 != 0)
-                        return;
+                        continue;
                     var metadataBytes = new List<byte>();
                     // Two hex digits per byte. For example, "0A1F" gives bytes 0x0A and 0x1F. A
                     // non-hex pair throws FormatException out of the method.
@@ -1130,7 +1129,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             IEnumerable<IlLadderPou> ladderPous = _mainController.CurrentProject.SoftwareConfiguration.GetAllIlLadderPous();
             // Any stops at the first POU whose conversion fails, so the remaining POUs are left
             // unconverted.
-            if (ladderPous.Any(pou => !ConvertPou(testCase, pou, isUpload)))
+            if (ladderPous.Any(pou => !ConvertPou(testCase, pou, toIl, isUpload)))
             {
                 testCase.Success = false;
                 return false;
@@ -1172,7 +1171,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             new GrafcetCodeGenerator(_mainController.CurrentProject, grafcetPou).GenerateAllGrafcetStepsIlCode();
         }
 
-        private bool ConvertPou(TestCaseItem testCase, IlLadderPou pou, bool isUpload = false)
+        private bool ConvertPou(TestCaseItem testCase, IlLadderPou pou, bool toIl, bool isUpload = false)
         {
             // The POU must be the selected controller because ConvertSelectedPouExecute acts on
             // the selection.
@@ -1199,8 +1198,8 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                     _debugMessageService.RemoveRungMessages(rung, MessageSource.Validation);
             }
 
-            // Convert the POU
-            pouCtrl.ConvertSelectedPouExecute(RungController.Languages[1], false, true);
+            // Convert the POU: Languages[0] is IL, Languages[1] is Ladder
+            pouCtrl.ConvertSelectedPouExecute(RungController.Languages[toIl ? 0 : 1], false, true);
 
             // Manage the other rungs invalid : Ladder rung
             foreach (var rung in pouCtrl.Rungs)
@@ -1257,7 +1256,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             var resultFolderFiles = Directory.EnumerateFiles(resultFolder).ToList();
 
             //Exceptions raised if one of the folder is empty.
-            if (!CheckFolder(result, referenceFolderFiles) || !CheckFolder(result, resultFolderFiles))
+            if (!CheckFolder(result, referenceFolderFiles, referenceFolder) || !CheckFolder(result, resultFolderFiles, resultFolder))
                 return;
 
             int totalLines = 0;
@@ -1266,9 +1265,8 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 var fileName = Path.GetFileName(file);
                 if (fileName != null && (fileName != (@"Binary.dat")) && (fileName != (@"Binary.txt")) && (!fileName.EndsWith(@"_Metadata.txt")))
                 {
-                    // Matched by file-name suffix, so a result file whose name ends with the same
-                    // text may be picked.
-                    var fileReference = resultFolderFiles.FirstOrDefault(f => f.EndsWith(fileName));
+                    // Matched by the whole file name.
+                    var fileReference = resultFolderFiles.FirstOrDefault(f => Path.GetFileName(f) == fileName);
                     if (fileReference != null)
                     {
                         var res = FileComparisonHelper.AreFilesEquals(file, fileReference, true);
@@ -1349,15 +1347,14 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
         }
 
         /// <summary>
-        /// Fails the case when a folder has no files. The message formats the sequence object
-        /// itself, not a folder path.
+        /// Fails the case when a folder has no files. The message names the folder.
         /// </summary>
-        private static bool CheckFolder(TestCaseItem testCase, IEnumerable<string> path)
+        private static bool CheckFolder(TestCaseItem testCase, IEnumerable<string> path, string folder)
         {
             var success = true;
             if (!path.Any())
             {
-                FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, string.Format(@"Folders {0} is empty", path));
+                FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, string.Format(@"Folders {0} is empty", folder));
                 testCase.Success = false;
                 testCase.NbOfErrors++;
                 success = false;

@@ -649,8 +649,8 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                         {
                             //XAR files have a checksum that appears in the file at line 6 (e.g. "\t\t\tmachineApplicationOptions=\"m_appChecksum=226498009;m_appTableChecksum=3781677101\"\r").
                             //at checksum test level we don't care for such a check
-                            if (l1 != null && !l1.StartsWith("m_appChecksum") && !l1.StartsWith("m_appTableChecksum") && 
-                                l2 != null && !l2.StartsWith("m_appChecksum") && !l2.StartsWith("m_appTableChecksum") && 
+                            if (l1 != null && !l1.Contains("m_appChecksum") && !l1.Contains("m_appTableChecksum") && 
+                                l2 != null && !l2.Contains("m_appChecksum") && !l2.Contains("m_appTableChecksum") && 
                                 !String.Equals(l1, l2, StringComparison.InvariantCulture))
                             {
                                 errors.Add(new Tuple<string, string>(l1, l2));
