@@ -1198,7 +1198,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                     _debugMessageService.RemoveRungMessages(rung, MessageSource.Validation);
             }
 
-            // Convert the POU: Languages[0] is IL, Languages[1] is Ladder
+            // Convert the POU
             pouCtrl.ConvertSelectedPouExecute(RungController.Languages[toIl ? 0 : 1], false, true);
 
             // Manage the other rungs invalid : Ladder rung
