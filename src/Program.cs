@@ -60,7 +60,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests
         /// </summary>
         private const string DateFormat = "yyyy-MM-dd__HH-mm-ss";
         private const string ReportGenerationPath = "ReportGeneration";
-        private const string XlstTemplatePath = "XmlTemplate.xslt";
+        private const string XsltTemplatePath = "XmlTemplate.xslt";
         private const string TestResultsDirectory = "TestResults";
 
         private static string _currentExecutableDirectory;
@@ -92,7 +92,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests
             }
 
             // Find Template
-            _templatePath = Path.Combine(_currentExecutableDirectory, ReportGenerationPath, XlstTemplatePath);
+            _templatePath = Path.Combine(_currentExecutableDirectory, ReportGenerationPath, XsltTemplatePath);
             // The template is checked before the parameters file is read, so a missing template
             // stops the run before any service is set up.
             if (!File.Exists(_templatePath))
@@ -145,19 +145,15 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests
             var globalResult = new GlobalTestResult{ GlobalCulture = testParameters.Culture, GlobalName = testParametersFile};
             // The version shown in the report is taken from the main application executable next
             // to this runner, not from this assembly.
-            var mainExe = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.exe", SearchOption.TopDirectoryOnly);
-
-            string mainExecName;
+            var exeFiles = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.exe", SearchOption.TopDirectoryOnly);
 
             // Only the first matching file name is used. If none matches, VersionNumber stays
             // null.
-            foreach (var fileName in mainExe
-                .Select(@file => @file.Split('\\').LastOrDefault())
+            foreach (var fileName in exeFiles
+                .Select(file => file.Split('\\').LastOrDefault())
                 .Where(mainAppFileName => !string.IsNullOrEmpty(mainAppFileName) && mainAppFileName.StartsWith("JaldeMex.SoMachineBasic.MainApplication")))
             {
-                mainExecName = fileName;
-
-                globalResult.VersionNumber = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, mainExecName)).FileVersion;
+                globalResult.VersionNumber = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName)).FileVersion;
                 break;
             }
 
@@ -183,9 +179,8 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests
 
             // Actions that are not TestGeneratedBinaries become null through the "as" cast and are
             // skipped just below.
-            foreach (var testBinariesParameterses in testParameters.Actions.Select(actionTypeBase => actionTypeBase as TestGeneratedBinaries))
+            foreach (var testBinariesParameters in testParameters.Actions.Select(actionTypeBase => actionTypeBase as TestGeneratedBinaries))
             {
-                TestGeneratedBinaries testBinariesParameters = testBinariesParameterses;
                 if (testBinariesParameters == null) continue;
 
                 // A failing action is logged and the loop continues, so the remaining actions
@@ -341,7 +336,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests
 
             // This controller is built only for what its constructor does, and the instance is not
             // kept.
-            var debugController = new ProgramDebugController() {AttachedView = new Mock<ICommonView>().Object};
+            new ProgramDebugController() {AttachedView = new Mock<ICommonView>().Object};
 
             // Monitoring starts last, once every service the project might touch has been
             // registered.
@@ -427,9 +422,8 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests
 
                 CodeGenHelper.Dispose();
 
-                Process currentProcess = Process.GetCurrentProcess();
                 // Close only frees this Process handle and does not end the process.
-                currentProcess.Close();
+                Process.GetCurrentProcess().Close();
             }
             catch
             {
