@@ -94,10 +94,10 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
         }
 
         /// <summary>
-        /// Adds exactly one ActionResult to actionResults, even when setup fails, so the report
+        /// Adds exactly one ActionResult to globalResult, even when setup fails, so the report
         /// always has an entry for this action.
         /// </summary>
-        public void LaunchTest(GlobalTestResult actionResults)
+        public void LaunchTest(GlobalTestResult globalResult)
         {
             List<TestBaseResult> results = new List<TestBaseResult>();
             // Success and KoFlag start true because they are only ever AND-combined with child
@@ -105,10 +105,10 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             var actionResult = new ActionResult { Success = true, KoFlag = true };
 
             // On failure CheckCurrentCondition has already stored the errors in actionResult, which
-            // is added to actionResults before returning.
+            // is added to globalResult before returning.
             if (!CheckCurrentCondition(actionResult, results))
             {
-                actionResults.ActionResults.Add(actionResult);
+                globalResult.ActionResults.Add(actionResult);
                 return;
             }
 
@@ -118,11 +118,11 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             {
                 FeedBackHelper.WriteMessageWithNewLine("There is no input base selected");
                 actionResult.Success = false;
-                actionResults.ActionResults.Add(actionResult);
+                globalResult.ActionResults.Add(actionResult);
                 return;
             }
 
-            actionResults.ActionResults.Add(actionResult);
+            globalResult.ActionResults.Add(actionResult);
 
             // Runs only after the empty-input check, so a run with no inputs keeps the default
             // name and settings.
@@ -131,10 +131,10 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             int totProjects = 0;
             int totValidProjects = 0;
             // Root of the result tree. Each input path is expected to start with this prefix,
-            // because its length is cut off at line 102.
-            string basePrefix = Path.GetDirectoryName(actionResults.GlobalName);
+            // because its length is cut off from each path below.
+            string basePrefix = Path.GetDirectoryName(globalResult.GlobalName);
             // The same globalBaseResult instance is reused for every input directory and re-added
-            // to BasesResults on each pass (see line 172).
+            // to BasesResults on each pass (see the end of the loop).
             var globalBaseResult = new TestBaseResult { BaseName = basePrefix, BaseEndName = basePrefix, Success = true, KoFlag = true };
             //Used to know if it is the first folder loaded, to get the firmware version
             bool isFirstFolder = true; 
@@ -161,7 +161,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 string[] subPath = inputDirectory.Path.Substring(globalBaseResult.BaseName.Count()).Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 var listTestBaseResults = new List<TestBaseResult>();
                 // Only intermediate levels are created; the last segment is the deepest node built
-                // at line 98. With ["X","Y","Z"] the loop creates or reuses X and X\Y.
+                // above as testBaseResult. With ["X","Y","Z"] the loop creates or reuses X and X\Y.
                 if (subPath.Any())
                 {
                     for (int i = 0; i < subPath.Count() - 1; i++)
@@ -194,7 +194,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                                 currentTestBaseResult = alreadyExisting;
                         }
                         // Keeps every ancestor on this path so the deepest node's totals can be
-                        // added into each of them at line 155.
+                        // added into each of them below.
                         listTestBaseResults.Add(currentTestBaseResult);
                     }
                 }
@@ -227,7 +227,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 testBaseResult.Success = testBaseResult.TotalProjects - testBaseResult.ProjectsResult.Count(r => !r.Success) == testBaseResult.TotalProjects;
    
                 // Totals are pushed up to each intermediate ancestor. The root is updated
-                // separately at lines 167 to 170.
+                // separately below.
                 foreach (TestBaseResult baseResult in listTestBaseResults)
                 {
                     baseResult.TotalProjects += testBaseResult.TotalProjects;
@@ -259,8 +259,8 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 actionResult.Success = actionResult.Success && globalBaseResult.Success;
                 actionResult.KoFlag = actionResult.KoFlag && globalBaseResult.KoFlag;
                 // Generate the report based on the action results
-                // actionResults.GlobalName is the name of the test file used.
-                FileReportHelper.WriteInXsltFile(actionResults, _xsltOutput, _outputDirectory, _outputBaseDirectory + @"\TestResults");
+                // globalResult.GlobalName is the name of the test file used.
+                FileReportHelper.WriteInXsltFile(globalResult, _xsltOutput, _outputDirectory, _outputBaseDirectory + @"\TestResults");
             }
         }
 
@@ -364,25 +364,25 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 ProjectPrefixName = testAutoFolder.Split(new string[] { testAutoFolder.Split('\\').Last() }, StringSplitOptions.None).First()
             };
             
-            var projectFile = Directory.EnumerateFiles(testAutoFolder).ToList();
+            var files = Directory.EnumerateFiles(testAutoFolder).ToList();
             // Takes the first file with one of the supported project extensions. Matching is
             // case-sensitive and ignores any further project files in the folder.
-            var projetctPath = projectFile.FirstOrDefault(f => (f.EndsWith(".xpr")) || (f.EndsWith(".xar") ) || (f.EndsWith(".twd")) || (f.EndsWith(".smbp")));
+            var projectPath = files.FirstOrDefault(f => (f.EndsWith(".xpr")) || (f.EndsWith(".xar") ) || (f.EndsWith(".twd")) || (f.EndsWith(".smbp")));
 
-            // Runs after the folder is already enumerated at line 274, so a missing folder throws
+            // Runs after the folder is already enumerated above, so a missing folder throws
             // there before this check can report it.
             if (!CheckTestCaseCondition(projectResult, testAutoFolder, plcTarget))
                 return projectResult;
 
             FeedBackHelper.WriteConsoleHeader(string.Format("Current project directory => {0} ", testAutoFolder));
-            string smbName = Path.GetFileName(projetctPath);
-            // taName is the name of the test folder's parent. For "C:\Base\Suite\Proj1" it is
-            // "Suite".
-            string taName = Path.GetFileNameWithoutExtension(Path.GetDirectoryName(testAutoFolder));
+            string smbName = Path.GetFileName(projectPath);
+            // parentFolderName is the name of the test folder's parent. For "C:\Base\Suite\Proj1" it
+            // is "Suite".
+            string parentFolderName = Path.GetFileNameWithoutExtension(Path.GetDirectoryName(testAutoFolder));
             // Output layout is <root>\<parent folder>\<project file>\<management level>, with
             // Metadata or WithoutMetadata appended below.
-            string binDestPath = Path.Combine(_binDestPath, taName, smbName, _managementLevel.ToString());
-            string binariesRefPath = Path.Combine(_binariesRefPath, taName, smbName, _managementLevel.ToString());
+            string binDestPath = Path.Combine(_binDestPath, parentFolderName, smbName, _managementLevel.ToString());
+            string binariesRefPath = Path.Combine(_binariesRefPath, parentFolderName, smbName, _managementLevel.ToString());
 
             // Deletes only the references of this run's metadata variant, which are then rebuilt
             // from this run's output in TestFolderEquals.
@@ -406,9 +406,9 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             // DownloadUploadTest and CodeConversionTest are dereferenced without a null check
             // here, although InitializeActionResult tolerates them being null.
             if (_actionParameters.DownloadUploadTest.used)
-                projectResult.TestCases.Add(BuildBinaries(projetctPath, binDestPath, TestType.DownloadUploadTest, binariesRefPath, plcTarget, includeMetadata));
+                projectResult.TestCases.Add(BuildBinaries(projectPath, binDestPath, TestType.DownloadUploadTest, binariesRefPath, plcTarget, includeMetadata));
             if (_actionParameters.CodeConversionTest.used)
-                projectResult.TestCases.Add(BuildBinaries(projetctPath, binDestPath, TestType.CodeConversionTest, binariesRefPath, plcTarget, includeMetadata));
+                projectResult.TestCases.Add(BuildBinaries(projectPath, binDestPath, TestType.CodeConversionTest, binariesRefPath, plcTarget, includeMetadata));
 
             // All() over an empty list is true, so a project with neither test enabled reports
             // success.
@@ -418,8 +418,8 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
 
         private static bool CheckTestCaseCondition(ProjectResult projectResult, string testAutoFolder, string plcTarget)
         {
-            var projectFile = Directory.EnumerateFiles(testAutoFolder).ToList();
-            var smbProj = projectFile.FirstOrDefault(f => (f.EndsWith(".xpr") || f.EndsWith(".xar") || f.EndsWith(".twd") || f.EndsWith(".smbp")));
+            var files = Directory.EnumerateFiles(testAutoFolder).ToList();
+            var smbProj = files.FirstOrDefault(f => (f.EndsWith(".xpr") || f.EndsWith(".xar") || f.EndsWith(".twd") || f.EndsWith(".smbp")));
 
             if (!Directory.Exists(testAutoFolder))
             {
@@ -431,7 +431,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 projectResult.Success = false;
                 return false;
             }
-            if (!projectFile.Any())
+            if (!files.Any())
             {
                 projectResult.GlobalLogs.Add(new LogItem
                 {
@@ -691,18 +691,18 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
         /// </summary>
         private void ConvertMetadatasFile(string binDestPath, string type)
         {
-            var ter = ServiceLocator.Current.GetInstance<IManagementLevelService>();
+            var managementLevelService = ServiceLocator.Current.GetInstance<IManagementLevelService>();
             // The catalog version of the management level decides which decompressor and
             // serializer version apply.
-            var currentFirmwareVersion = ter.GetCatalogVersionFromMntLevel(_managementLevel);
+            var currentFirmwareVersion = managementLevelService.GetCatalogVersionFromMntLevel(_managementLevel);
             var dirList = new List<string>
             {
                 binDestPath,
                 Path.Combine(binDestPath, type),
             };
-            foreach (var s in dirList)
+            foreach (var folder in dirList)
             {
-                DirectoryInfo dirInfo = new DirectoryInfo(s);
+                DirectoryInfo dirInfo = new DirectoryInfo(folder);
                 var metadata = dirInfo.EnumerateFiles().FirstOrDefault(f => f.Name.EndsWith("_Metadata.txt"));
                 if (metadata != null)
                 {
@@ -726,19 +726,12 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                     // non-hex pair throws FormatException out of the method.
                     for (int i = 0; i < metadataStr.Count(); i += 2)
                     {
-                        try
-                        {
-                            metadataBytes.Add(Convert.ToByte(string.Format("{0}{1}", metadataStr[i], metadataStr[i + 1]), 16));
-                        }
-                        catch (Exception)
-                        {
-                            throw;
-                        }
+                        metadataBytes.Add(Convert.ToByte(string.Format("{0}{1}", metadataStr[i], metadataStr[i + 1]), 16));
                     }
                     var compressedRawData = MetadataPersistence.RemoveMetadataHeader(metadataBytes.ToArray());
                     // Versions below the ManagementLevel12 project version use
                     // Compressor.DecompressBytes; equal or newer ones use the SharpZipLib variant.
-                    var unzipData = currentFirmwareVersion < ter.GetProjectVersion(ManagementLevel.ManagementLevel12) ?
+                    var unzipData = currentFirmwareVersion < managementLevelService.GetProjectVersion(ManagementLevel.ManagementLevel12) ?
                                                                                           Compressor.DecompressBytes(compressedRawData) :
                                                                                           Compressor.DecompressSharpZipLib(compressedRawData);
 
@@ -961,9 +954,9 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             {
                 bool success = false;
                 string connectSuccess = string.Empty;
-                string auAdd = isUpload ? "after upload " : string.Empty;
+                string afterUpload = isUpload ? "after upload " : string.Empty;
 
-                // Temporary memory relations are cleared and rebuilt at line 798. The rebuild
+                // Temporary memory relations are cleared here and rebuilt below. The rebuild
                 // calls that follow run in this order, with address computation and validation
                 // before parsing.
                 _mainController.CurrentProject.SoftwareConfiguration.TempMemoriesRelations.Clear();
@@ -976,7 +969,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 // Conversion To IL code
                 if (!ConvertCode(ToIl, testCase, isUpload))
                 {
-                    FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Open {0}failed => Cannot convert To IL code", auAdd));
+                    FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Open {0}failed => Cannot convert To IL code", afterUpload));
                     testCase.NbOfErrors++;
                     return false;
                 }
@@ -987,7 +980,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                     // Code conversion IL -> Ladder
                     if (!ConvertCode(ToLadder, testCase, isUpload))
                     {
-                        FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Open {0}failed => Cannot convert To Ladder code", auAdd));
+                        FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Open {0}failed => Cannot convert To Ladder code", afterUpload));
                         testCase.NbOfErrors++;
                         return false;
                     }
@@ -995,7 +988,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                     // Code conversion Ladder -> IL
                     if (!ConvertCode(ToIl, testCase, isUpload))
                     {
-                        FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Open {0}failed => Cannot convert To IL code", auAdd));
+                        FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Open {0}failed => Cannot convert To IL code", afterUpload));
                         testCase.NbOfErrors++;
                         return false;
                     }
@@ -1005,16 +998,16 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
 
                 // Load project
                 _programWorkspaceController.ApplicationContext.AllowProjectReload = true;
-                var r = CodeGenHelper.OpenProject(testCase, _managementLevel);
+                var projectOpened = CodeGenHelper.OpenProject(testCase, _managementLevel);
                 _programWorkspaceController.ApplicationContext.AllowProjectReload = false;
-                if (!r)
+                if (!projectOpened)
                 {
-                    FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Open {0}=> Failed", auAdd));
+                    FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Open {0}=> Failed", afterUpload));
                     testCase.NbOfErrors++;
                     testCase.Success = false;
                     return false;
                 }
-                FeedBackHelper.WriteInTestCase(testCase, LogLevel.Info, String.Format("Open {0}=> Success", auAdd));
+                FeedBackHelper.WriteInTestCase(testCase, LogLevel.Info, String.Format("Open {0}=> Success", afterUpload));
 
                 #endregion
 
@@ -1180,7 +1173,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
 
             // Manage the other rungs invalid : IL rungs
             bool conversionSuccess = true;
-            string auAdd = isUpload ? "after upload " : string.Empty;
+            string afterUpload = isUpload ? "after upload " : string.Empty;
             foreach (var rung in pouCtrl.Rungs)
             {
                 var rungEntity = rung.Entity;
@@ -1188,7 +1181,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 // cleared so that after conversion only new errors remain.
                 if (rung.RungStatus == MessageLevel.GlobalError)
                 {
-                    FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Cannot convert rung {0} {1}because it is invalid", rungEntity.Name, auAdd));
+                    FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, String.Format("Cannot convert rung {0} {1}because it is invalid", rungEntity.Name, afterUpload));
                     testCase.NbOfErrors++;
                     testCase.Success = false;
                     conversionSuccess = false;
@@ -1263,38 +1256,38 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             foreach (var file in referenceFolderFiles)
             {
                 var fileName = Path.GetFileName(file);
-                if (fileName != null && (fileName != (@"Binary.dat")) && (fileName != (@"Binary.txt")) && (!fileName.EndsWith(@"_Metadata.txt")))
+                if (fileName != null && (fileName != CodeGenHelper.BinaryDat) && (fileName != (@"Binary.txt")) && (!fileName.EndsWith(@"_Metadata.txt")))
                 {
                     // Matched by the whole file name.
-                    var fileReference = resultFolderFiles.FirstOrDefault(f => Path.GetFileName(f) == fileName);
-                    if (fileReference != null)
+                    var resultFile = resultFolderFiles.FirstOrDefault(f => Path.GetFileName(f) == fileName);
+                    if (resultFile != null)
                     {
-                        var res = FileComparisonHelper.AreFilesEquals(file, fileReference, true);
+                        var res = FileComparisonHelper.AreFilesEquals(file, resultFile, true);
                         if (res.Any())
                         {
                             bool fwversionChange = false;
                             string fwMessage = string.Empty;
                             var messagesBuilder = new List<string>();
-                            foreach (var endcoding in res)
+                            foreach (var difference in res)
                             {
                                 // A firmware version difference and the checksum lines that follow
                                 // it are reported as warnings, not errors. Any other difference
                                 // resets this state.
-                                if (endcoding.Item1.Contains("m_MajorFwVersion") || endcoding.Item2.Contains("m_MinorFwVersion"))
+                                if (difference.Item1.Contains("m_MajorFwVersion") || difference.Item2.Contains("m_MinorFwVersion"))
                                 {
-                                    fwMessage += string.Format(" These two lines are different: '{0}' and '{1}'", endcoding.Item1,
-                                                               endcoding.Item2);
+                                    fwMessage += string.Format(" These two lines are different: '{0}' and '{1}'", difference.Item1,
+                                                               difference.Item2);
                                     fwversionChange = true;
                                 }
-                                else if (fwversionChange && endcoding.Item1.Contains("m_Checksum"))
+                                else if (fwversionChange && difference.Item1.Contains("m_Checksum"))
                                 {
-                                    fwMessage += string.Format(" These two lines are different: '{0}' and '{1}'", endcoding.Item1,
-                                                               endcoding.Item2);
+                                    fwMessage += string.Format(" These two lines are different: '{0}' and '{1}'", difference.Item1,
+                                                               difference.Item2);
                                 }
                                 else
                                 {
-                                    messagesBuilder.Add(string.Format(" These two lines are different: '{0}' and '{1}'", endcoding.Item1,
-                                                               endcoding.Item2));
+                                    messagesBuilder.Add(string.Format(" These two lines are different: '{0}' and '{1}'", difference.Item1,
+                                                               difference.Item2));
                                     // Counts differing lines. It is reset only after a file with
                                     // errors is reported, so a count may include lines from
                                     // earlier files that had only firmware differences.
@@ -1349,10 +1342,10 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
         /// <summary>
         /// Fails the case when a folder has no files. The message names the folder.
         /// </summary>
-        private static bool CheckFolder(TestCaseItem testCase, IEnumerable<string> path, string folder)
+        private static bool CheckFolder(TestCaseItem testCase, IEnumerable<string> files, string folder)
         {
             var success = true;
-            if (!path.Any())
+            if (!files.Any())
             {
                 FeedBackHelper.WriteInTestCase(testCase, LogLevel.Error, string.Format(@"Folders {0} is empty", folder));
                 testCase.Success = false;
