@@ -104,7 +104,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Tests
             FileReportHelper.WriteInXsltFile(global, transform, runFolder, _folder.Root);
 
             Assert.False(File.Exists(Path.Combine(runFolder, FileReportHelper.TempFileName)));
-            Assert.True(File.Exists(Path.Combine(_folder.Root, FileReportHelper.HtmlResult2FileName)));
+            Assert.True(File.Exists(Path.Combine(_folder.Root, FileReportHelper.HtmlLastResultFileName)));
             var html = File.ReadAllText(Path.Combine(runFolder, FileReportHelper.HtmlResultFileName));
             Assert.Contains("Project Conveyor: <span class=\"Success\">", html);
             Assert.Contains("Project Mixer: <span class=\"Failed\">", html);

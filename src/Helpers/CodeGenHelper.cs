@@ -622,8 +622,6 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                 return errors;
             }
 
-            int lineCount = 0;
-            
             // Compare line-by-line.
             using (StreamReader s1 = new StreamReader(file1))
             {
@@ -642,7 +640,6 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                             if (l1 != null && l2 != null && !String.Equals(l1, l2, StringComparison.InvariantCulture))
                             {
                                 errors.Add(new Tuple<string, string>(l1, l2));
-                                lineCount++;
                             }
                         }
                         else
@@ -654,7 +651,6 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
                                 !String.Equals(l1, l2, StringComparison.InvariantCulture))
                             {
                                 errors.Add(new Tuple<string, string>(l1, l2));
-                                lineCount++;
                             }
                         }
 
