@@ -276,8 +276,7 @@ namespace JaldeMex.Automation.SoMachineBasic.AutomaticTests.Helpers
             {
                 iarSave = CodeGenService.BeginSaveProject(tempFileInfo.FullName, EmptyCallback, null);
                 iarSave.AsyncWaitHandle.WaitOne();
-                var arSaveProject = CodeGenService.EndOpenProject(iarSave);
-                result = arSaveProject.Success;
+                result = CodeGenService.EndOpenProject(iarSave).Success;
             }
 
             var connectionController = new ConnectionController();
